@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using DAD_CLIENT;
+using Xunit;
+
+namespace DAD_CLIENT.Tests
+{
+    //una sola classe: il semaforo statico di dad_api ammette al massimo due oggetti nel processo
+    public class DadApiTests
+    {
+        static readonly dad_api api = new dad_api("127.0.0.1");
+
+        static readonly string[] nomi = { "TEMP_OFFSET", "POSITION", "STATUS_WORD", "PULSE_COUNT", "TEMPERATURE" };
+        static readonly string[] tipi = { "INT16", "INT32", "UINT16", "UINT32", "FLOAT" };
+        static readonly int[] posizioni = { 1, 5, 9, 13, 17 };
+
+        //copia la configurazione di esempio del controllore in una cartella nuova, come la salva get_dad_configuration_bywebserver
+        static string CartellaConfigurazione(string register_table = null)
+        {
+            string cartella = Directory.CreateTempSubdirectory("dad").FullName + "/";
+            File.WriteAllText(cartella + "RegisterTable.xml", register_table ?? File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "registertable.sic")));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "dictionary.sic"), cartella + "Dictionary.xml");
+            return cartella;
+        }
+
+        //registri come li manda il controllore: byte alto per primo
+        static void ScriviRegistro(int registro, int valore)
+        {
+            dad_api.ModBusData[(registro - 1) * 2] = (byte)(valore >> 8);
+            dad_api.ModBusData[(registro - 1) * 2 + 1] = (byte)valore;
+        }
+
+        static void ScriviRegistriEsempio()
+        {
+            ScriviRegistro(1, 0xFF85);              //INT16 -123
+            ScriviRegistro(5, 0xFFFE);              //INT32 -100000, prima la parola alta
+            ScriviRegistro(6, 0x7960);
+            ScriviRegistro(9, 0xBEEF);              //UINT16 48879
+            ScriviRegistro(13, 0x0001);             //UINT32 70000, prima la parola alta
+            ScriviRegistro(14, 0x1170);
+            ScriviRegistro(17, 0x0000);             //FLOAT 12.5 (0x41480000), prima la parola bassa
+            ScriviRegistro(18, 0x4148);
+        }
+
+        [Fact]
+        public void get_dad_configuration_carica_variabili_e_zone()
+        {
+            Assert.True(api.get_dad_configuration(CartellaConfigurazione()));
+
+            Assert.Equal(5, api.DadVariables.var_count);
+            Assert.Equal(nomi, api.DadVariables.var_name);
+            Assert.Equal(posizioni, api.DadVariables.var_position);
+            Assert.Equal(tipi, api.DadVariables.var_type);
+            Assert.Equal(5, api.ModbusZones.zone_count);
+            Assert.Equal(new[] { 1, 5, 9, 13, 17 }, api.ModbusZones.zone_start);
+            Assert.Equal(new[] { 4, 8, 12, 16, 20 }, api.ModbusZones.zone_end);
+            Assert.Equal(new[] { "INT", "INT", "UINT", "UINT", "REAL" }, api.ModbusZones.zone_type);
+            Assert.Equal(new[] { 1, 2, 1, 2, 2 }, api.ModbusZones.zone_regused);
+            Assert.Equal(40, dad_api.ModBusData.Length);
+        }
+
+        [Fact]
+        public void get_dad_configuration_rifiuta_file_mancanti_e_zone_fuori_modbus()
+        {
+            Assert.False(api.get_dad_configuration(Directory.CreateTempSubdirectory("dad").FullName + "/"));
+
+            string fuori = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "registertable.sic")).Replace("'20'", "'65537'");
+            Assert.False(api.get_dad_configuration(CartellaConfigurazione(fuori)));
+        }
+
+        [Fact]
+        public void elabora_decodifica_ogni_tipo()
+        {
+            Assert.True(api.get_dad_configuration(CartellaConfigurazione()));
+            ScriviRegistriEsempio();
+
+            api.elabora();
+
+            Assert.Equal(new[] { "-123", "-100000", "48879", "70000", 12.5f.ToString() }, api.DadVariables.var_value);
+            double[] attesi = { -123, -100000, 48879, 70000, 12.5 };
+            for (int i = 0; i < attesi.Length; i++)
+                Assert.Equal(attesi[i], api.DadVariables.var_double_value[i, 0]);
+            Assert.Equal(1, api.DadVariables.log_pos);
+        }
+
+        [Fact]
+        public void elabora_storico_ricomincia_dopo_max_log()
+        {
+            Assert.True(api.get_dad_configuration(CartellaConfigurazione()));
+            ScriviRegistriEsempio();
+            for (int n = 0; n < api.max_log; n++)
+                api.elabora();
+            Assert.Equal(0, api.DadVariables.log_pos);
+            Assert.Equal(1, api.DadVariables.log_start_pos);
+
+            ScriviRegistro(9, 7);
+            api.elabora();
+
+            Assert.Equal(1, api.DadVariables.log_pos);
+            Assert.Equal(2, api.DadVariables.log_start_pos);
+            Assert.Equal(7, api.DadVariables.var_double_value[2, 0]);
+            Assert.Equal(48879, api.DadVariables.var_double_value[2, api.max_log - 1]);
+        }
+    }
+}
