@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using DAD_CLIENT;
+using DAD_DEVICE;
 using Xunit;
 
 namespace DAD_CLIENT.Tests
@@ -8,7 +11,22 @@ namespace DAD_CLIENT.Tests
     //una sola classe: il semaforo statico di dad_api ammette al massimo due oggetti nel processo
     public class DadApiTests
     {
+        //registri di esempio: INT16 -123, INT32 -100000 e UINT32 70000 con la parola alta per prima, UINT16 48879, FLOAT 12.5 (0x41480000) con la parola bassa per prima
+        static readonly Dictionary<int, ushort> registri_esempio = new Dictionary<int, ushort> { { 1, 0xFF85 }, { 5, 0xFFFE }, { 6, 0x7960 }, { 9, 0xBEEF }, { 13, 0x0001 }, { 14, 0x1170 }, { 17, 0x0000 }, { 18, 0x4148 } };
+        static readonly string[] valori_esempio = { "-123", "-100000", "48879", "70000", 12.5f.ToString() };
+
         static readonly dad_api api = new dad_api("127.0.0.1");
+        static readonly dad_device controllore = AvviaControllore();
+
+        //il controllore (stand-in) con i registri di esempio
+        static dad_device AvviaControllore()
+        {
+            dad_device device = new dad_device(registri_esempio);
+            //l'host di test occupa i pochi thread del pool all'avvio: .NET vi consegna le risposte del socket, che arriverebbero dopo socket_timeout
+            ThreadPool.SetMinThreads(8, 8);
+            device.start();
+            return device;
+        }
 
         static readonly string[] nomi = { "TEMP_OFFSET", "POSITION", "STATUS_WORD", "PULSE_COUNT", "TEMPERATURE" };
         static readonly string[] tipi = { "INT16", "INT32", "UINT16", "UINT32", "FLOAT" };
@@ -32,14 +50,8 @@ namespace DAD_CLIENT.Tests
 
         static void ScriviRegistriEsempio()
         {
-            ScriviRegistro(1, 0xFF85);              //INT16 -123
-            ScriviRegistro(5, 0xFFFE);              //INT32 -100000, prima la parola alta
-            ScriviRegistro(6, 0x7960);
-            ScriviRegistro(9, 0xBEEF);              //UINT16 48879
-            ScriviRegistro(13, 0x0001);             //UINT32 70000, prima la parola alta
-            ScriviRegistro(14, 0x1170);
-            ScriviRegistro(17, 0x0000);             //FLOAT 12.5 (0x41480000), prima la parola bassa
-            ScriviRegistro(18, 0x4148);
+            foreach (KeyValuePair<int, ushort> registro in registri_esempio)
+                ScriviRegistro(registro.Key, registro.Value);
         }
 
         [Fact]
@@ -69,6 +81,57 @@ namespace DAD_CLIENT.Tests
         }
 
         [Fact]
+        public void get_dad_configuration_bywebserver_carica_e_salva_la_configurazione()
+        {
+            string cartella = Directory.CreateTempSubdirectory("dad").FullName + "/";
+
+            Assert.True(api.get_dad_configuration_bywebserver("127.0.0.1", cartella));
+
+            Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "registertable.sic")), File.ReadAllText(cartella + "RegisterTable.xml"));
+            Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "dictionary.sic")), File.ReadAllText(cartella + "Dictionary.xml"));
+            Assert.Equal(nomi, api.DadVariables.var_name);
+            Assert.Equal(posizioni, api.DadVariables.var_position);
+            Assert.Equal(tipi, api.DadVariables.var_type);
+            Assert.Equal(40, dad_api.ModBusData.Length);
+
+            Assert.False(api.get_dad_configuration_bywebserver("127.0.0.2", cartella));   //nessun web server a questo indirizzo
+        }
+
+        [Fact]
+        public void full_data_refresh_legge_i_valori_del_controllore()
+        {
+            Assert.True(api.get_dad_configuration(CartellaConfigurazione()));
+
+            for (int n = 0; n < 3 && !api.client.Connected; n++)       //ConnectToMosbus si connette solo alla seconda chiamata
+                api.full_data_refresh();
+
+            Assert.Equal(valori_esempio, api.DadVariables.var_value);
+        }
+
+        [Fact]
+        public void full_data_refresh_senza_controllore_lascia_i_valori()
+        {
+            Assert.True(api.get_dad_configuration(CartellaConfigurazione()));
+            ScriviRegistriEsempio();
+            api.elabora();
+            string[] prima = (string[])api.DadVariables.var_value.Clone();
+            api.DisconnectFromServer();
+            api.device_ip = "127.0.0.2";                                 //nessun controllore a questo indirizzo
+            try
+            {
+                api.full_data_refresh();
+            }
+            finally
+            {
+                api.device_ip = "127.0.0.1";
+            }
+
+            Assert.False(api.client.Connected);
+            Assert.Equal(prima, api.DadVariables.var_value);
+            Assert.Equal(1, api.DadVariables.log_pos);
+        }
+
+        [Fact]
         public void elabora_decodifica_ogni_tipo()
         {
             Assert.True(api.get_dad_configuration(CartellaConfigurazione()));
@@ -76,7 +139,7 @@ namespace DAD_CLIENT.Tests
 
             api.elabora();
 
-            Assert.Equal(new[] { "-123", "-100000", "48879", "70000", 12.5f.ToString() }, api.DadVariables.var_value);
+            Assert.Equal(valori_esempio, api.DadVariables.var_value);
             double[] attesi = { -123, -100000, 48879, 70000, 12.5 };
             for (int i = 0; i < attesi.Length; i++)
                 Assert.Equal(attesi[i], api.DadVariables.var_double_value[i, 0]);
