@@ -656,6 +656,8 @@ namespace DAD_CLIENT
             try
             {
                 semaforoSocket.WaitOne();
+                if (!client.Connected)
+                    client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);    //socket nuovo: quello del costruttore non è bloccante, quello disconnesso non si riconnette
                 client.ReceiveTimeout = socket_timeout;
                 if (!client.Connected)
                     client.Connect(device_ip, 502);

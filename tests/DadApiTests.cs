@@ -98,12 +98,25 @@ namespace DAD_CLIENT.Tests
         }
 
         [Fact]
+        public void ConnectToMosbus_si_connette_alla_prima_chiamata_anche_dopo_DisconnectFromServer()
+        {
+            dad_api nuovo = new dad_api("127.0.0.1");                   //il secondo e ultimo oggetto ammesso dal semaforo
+
+            nuovo.ConnectToMosbus();
+            Assert.True(nuovo.client.Connected);
+            nuovo.DisconnectFromServer();
+            Assert.False(nuovo.client.Connected);
+            nuovo.ConnectToMosbus();
+            Assert.True(nuovo.client.Connected);
+            nuovo.DisconnectFromServer();
+        }
+
+        [Fact]
         public void full_data_refresh_legge_i_valori_del_controllore()
         {
             Assert.True(api.get_dad_configuration(CartellaConfigurazione()));
 
-            for (int n = 0; n < 3 && !api.client.Connected; n++)       //ConnectToMosbus si connette solo alla seconda chiamata
-                api.full_data_refresh();
+            api.full_data_refresh();
 
             Assert.Equal(valori_esempio, api.DadVariables.var_value);
         }
