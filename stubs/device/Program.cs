@@ -21,7 +21,7 @@ namespace DAD_DEVICE
                     || !(esadecimale ? int.TryParse(parti[1].Substring(2), NumberStyles.HexNumber, null, out valore) : int.TryParse(parti[1], out valore))
                     || valore < -32768 || valore > 65535)
                 {
-                    Console.Error.WriteLine("argomento non valido: " + argomento + " (REGISTRO=VALORE, registro da 1 a 65536, valore a 16 bit)");
+                    Console.Error.WriteLine("invalid argument: " + argomento + " (REGISTER=VALUE, register 1 to 65536, 16-bit value)");
                     return 2;
                 }
                 valori[registro] = (ushort)valore;
