@@ -70,21 +70,17 @@ namespace DAD_DEVICE
             using (connessione)
             {
                 NetworkStream stream = connessione.GetStream();
-                byte[] header = new byte[7];                            //MBAP: transaction id, protocollo, lunghezza, unit id
-                while (leggi(stream, header))
+                byte[] richiesta = new byte[12];                        //MBAP (transaction id, protocollo, lunghezza, unit id), funzione, indirizzo di partenza, numero registri
+                while (leggi(stream, richiesta) && richiesta[7] == 4)
                 {
-                    byte[] pdu = new byte[Math.Max((header[4] << 8 | header[5]) - 1, 0)];      //funzione, indirizzo di partenza, numero registri
-                    if (!leggi(stream, pdu) || pdu.Length != 5 || pdu[0] != 4)
-                        return;
-
-                    int start = pdu[1] << 8 | pdu[2];
-                    int count = pdu[3] << 8 | pdu[4];
+                    int start = richiesta[8] << 8 | richiesta[9];
+                    int count = richiesta[10] << 8 | richiesta[11];
                     byte[] risposta = new byte[9 + count * 2];
-                    risposta[0] = header[0];
-                    risposta[1] = header[1];
+                    risposta[0] = richiesta[0];
+                    risposta[1] = richiesta[1];
                     risposta[4] = (byte)((3 + count * 2) >> 8);
                     risposta[5] = (byte)(3 + count * 2);
-                    risposta[6] = header[6];
+                    risposta[6] = richiesta[6];
                     risposta[7] = 4;
                     risposta[8] = (byte)(count * 2);
                     for (int k = 0; k < count; k++)
