@@ -748,6 +748,11 @@ namespace DAD_CLIENT
                     client.Blocking = true;
                     resp = client.Receive(buff2, 0, 0, 0);
                     client.Blocking = false;
+                    if (size == 0 && client.Available == 0)          //pronto in lettura senza dati: il controllore ha chiuso la connessione
+                    {
+                        resp = -1;
+                        break;
+                    }
 
                 }
 

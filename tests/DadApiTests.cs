@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using DAD_CLIENT;
 using DAD_DEVICE;
 using Xunit;
@@ -140,6 +143,25 @@ namespace DAD_CLIENT.Tests
             }
 
             Assert.False(api.client.Connected);
+            Assert.Equal(prima, api.DadVariables.var_value);
+            Assert.Equal(1, api.DadVariables.log_pos);
+
+            //un controllore che chiude la connessione invece di rispondere: full_data_refresh ritorna e lascia i valori
+            TcpListener chiude = new TcpListener(IPAddress.Parse("127.0.0.3"), 502);
+            chiude.Start();
+            Task.Run(() => { using (TcpClient connessione = chiude.AcceptTcpClient()) connessione.GetStream().ReadExactly(new byte[12]); });
+            api.device_ip = "127.0.0.3";
+            try
+            {
+                Assert.True(Task.Run(api.full_data_refresh).Wait(5000));
+                api.DisconnectFromServer();
+            }
+            finally
+            {
+                api.device_ip = "127.0.0.1";
+                chiude.Stop();
+            }
+
             Assert.Equal(prima, api.DadVariables.var_value);
             Assert.Equal(1, api.DadVariables.log_pos);
         }
