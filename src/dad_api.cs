@@ -746,7 +746,7 @@ namespace DAD_CLIENT
                     Byte[] buff2 = new Byte[1];
 
                     client.Blocking = true;
-                    resp = client.Receive(buff2, 0, 0, 0);
+                    resp = client.Receive(buff2, 0, 0, SocketFlags.None);
                     client.Blocking = false;
                     if (size == 0 && client.Available == 0)          //pronto in lettura senza dati: il controllore ha chiuso la connessione
                     {
@@ -769,12 +769,12 @@ namespace DAD_CLIENT
                     client.Blocking = true;
                     client.Receive(buff);           //modbus messages are longer than 64 bytes, fragmented messages
                     client.Blocking = false;
-                    int byte_count = ((Byte)buff[0]) * 256 + ((Byte)buff[1]);
+                    int byte_count = buff[0] * 256 + buff[1];
                     int start = byte_count * 2;
 
                     //aggiorniamo la modbus data e le variabili in base a ricezione
                     int pos;
-                    pos = (Byte)buff[4] * 256 + (Byte)buff[5];          //prendo la lunghezza in byte della stringa
+                    pos = buff[4] * 256 + buff[5];          //prendo la lunghezza in byte della stringa
                     if (pos > 3)                                        //se la lunghezza è 2 ho solo 1 registro è lo 0 no status integrity
                     {
 
