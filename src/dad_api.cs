@@ -769,18 +769,18 @@ namespace DAD_CLIENT
                     client.Blocking = true;
                     client.Receive(buff);           //modbus messages are longer than 64 bytes, fragmented messages
                     client.Blocking = false;
-                    int byte_count = buff[0] * 256 + buff[1];
-                    int start = byte_count * 2;
+                    int start_register = buff[0] * 256 + buff[1];
+                    int start = start_register * 2;
 
                     //aggiorniamo la modbus data e le variabili in base a ricezione
-                    int pos;
-                    pos = buff[4] * 256 + buff[5];          //prendo la lunghezza in byte della stringa
-                    if (pos > 3)                                        //se la lunghezza è 2 ho solo 1 registro è lo 0 no status integrity
+                    int length;
+                    length = buff[4] * 256 + buff[5];          //prendo la lunghezza in byte della stringa
+                    if (length > 3)                                        //se la lunghezza è 2 ho solo 1 registro è lo 0 no status integrity
                     {
 
                         int posizione = 9;
 
-                        for (int i = start, count = start + pos - 3; i < count; i++)
+                        for (int i = start, count = start + length - 3; i < count; i++)
                         {
                             if (i >= ModBusData.Length)
                                 break;
